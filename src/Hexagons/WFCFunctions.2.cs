@@ -667,10 +667,10 @@ namespace SelviNia.WFC.Test.Hexagons
                 {
                     int neighborMinRequirement = WFCHelper.GetCollapsedNeighborModules(slot, slots, possibleNeighborBiome.biome).Count;
                     int neighborPossibilities = WFCHelper.GetUncollapsedNeighborModulesCount(slot, slots, possibleNeighborBiome.biome);
-                    // With TrueNeighborCount, only neighbours that are already collapsed count
+                    // With OnlyDetermined, only neighbours that are already collapsed count
                     // toward a minimum. Otherwise, uncollapsed neighbours that could still become
                     // the biome also count.
-                    if (neighborCountStyle == Map.NeighborCountStyle.TrueNeighborCount) neighborPossibilities = 0;
+                    if (neighborCountStyle == Map.NeighborCountStyle.OnlyDetermined) neighborPossibilities = 0;
 
                     if (neighborMinRequirement + neighborPossibilities < possibleNeighborBiome.minNeighborCount)
                         return false;
@@ -740,7 +740,7 @@ namespace SelviNia.WFC.Test.Hexagons
                             int withPossibleBiomeUncollapsedNeighborCount = WFCHelper.GetUncollapsedNeighborModulesCount(neigbSlot, slots, possibleNeighborBiome.biome) - (possibleModule.biome == possibleNeighborBiome.biome && before ? 1 : 0);
 
                             int withPossibleMinRequirement = withSameBiomeCollapsedNeighborCount;
-                            if (!(neighborCountStyle == Map.NeighborCountStyle.TrueNeighborCount))
+                            if (!(neighborCountStyle == Map.NeighborCountStyle.OnlyDetermined))
                             {
                                 withPossibleMinRequirement += withPossibleBiomeUncollapsedNeighborCount;
                             }

@@ -33,7 +33,7 @@ namespace SelviNia.WFC.Test.Hexagons
 			List<int> order = new();
 			List<int> outerSlots = GetOuterSlots(mapDimensions);
 
-			if (collapseStyle == Map.CollapseStyle.Random)
+			if (collapseStyle == Map.CollapseStyle.FromZero)
 			{
 				for (int i = 0; i < mapDimensions * mapDimensions; i++)
 				{
