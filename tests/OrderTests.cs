@@ -15,6 +15,8 @@ namespace SelviNia.WFC.Tests
         [InlineData(Map.CollapseStyle.FromZero, false, new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24 })]
         [InlineData(Map.CollapseStyle.InnerToOuter, true, new[] { 12, 13, 8, 7, 6, 11, 16, 17, 18 })]
         [InlineData(Map.CollapseStyle.OuterToInner, true, new[] { 18, 17, 16, 11, 6, 7, 8, 13, 12 })]
+        [InlineData(Map.CollapseStyle.BothSides, true, new[] { 12, 18, 13, 17, 8, 16, 7, 11, 6 })]
+        [InlineData(Map.CollapseStyle.Ripple, true, new[] { 6, 18, 7, 13, 11, 12, 17, 8, 16 })]
         public void CalculateOrderFollowsTheCollapseStyle(Map.CollapseStyle style, bool makeOuterSlotsWater, int[] expected)
         {
             WFCHelper.InitializeHelper(5, false, null);

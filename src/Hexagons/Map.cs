@@ -104,7 +104,7 @@ namespace SelviNia.WFC.Test.Hexagons
 
             // Predefined slots, and the outer water ring if enabled, are set before the ordered
             // collapse runs.
-            await TaskHelper.LogExceptions(TaskHelper.WaitOrCancel(WFCFunctions.CreatePredefinedSlotsAsync(makeOuterSlotsWater), cancellationTokenSource));
+            await TaskHelper.LogExceptions(TaskHelper.WaitOrCancel(WFCFunctions.CreatePredefinedSlotsAsync(makeOuterSlotsWater, usePredefinedSlots ? predefinedSlots : null), cancellationTokenSource));
 
             // A null result counts as a failed map.
             if (await WFCFunctions.CreateSlotsAsync(slotOrder) != null)

@@ -87,13 +87,13 @@ namespace SelviNia.WFC.Test.Hexagons
         }
 
         /// <summary>
-        /// The outer ring becomes Sea before any preset tile is placed, so preset tiles are
-        /// propagated against the sea border.
+        /// With makeOuterSlotsWater the outer ring becomes Sea before any preset tile is placed, so
+        /// preset tiles are propagated against the sea border.
         /// </summary>
         public static async Task<Slot[]> CreatePredefinedSlotsAsync(bool makeOuterSlotsWater, List<Map.PredefinedSlot> predefinedSlots = null)
         {
 
-            foreach (int sideSlot in WFCHelper.GetOuterSlots(dimensions))
+            foreach (int sideSlot in makeOuterSlotsWater ? WFCHelper.GetOuterSlots(dimensions) : new List<int>())
             {
                 Slot slotOutside = slots[sideSlot];
                 Module moduleSea = new Module(Biome.Sea);

@@ -102,7 +102,7 @@ namespace SelviNia.WFC.Test.Hexagons
 			else if (collapseStyle == Map.CollapseStyle.BothSides)
 			{
 				List<int> snakeOrder = GetSnakeOrder(mapDimensions, startCoordinates, makeOuterSlotsWater, outerSlots);
-				for (int i = 0; i < snakeOrder.Count; i++)
+				for (int i = 0; order.Count < snakeOrder.Count; i++)
 				{
 					order.Add(snakeOrder[i]);
 					// Alternates front and back of the spiral. For 5 entries this gives 0,4,1,3,2.
