@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using UnityEngine;
 using HexagonMap = SelviNia.WFC.Test.Hexagons.Map;
+using IslandMap = SelviNia.WFC.Test.Islands.Map;
 
 namespace SelviNia.WFC.Example
 {
@@ -16,10 +17,10 @@ namespace SelviNia.WFC.Example
         public static int Main(string[] args)
         {
             string command = args.FirstOrDefault();
-            MonoBehaviour map = command == "hexagons" ? HexagonScene.Build() : null;
+            MonoBehaviour map = command == "hexagons" ? HexagonScene.Build() : command == "islands" ? IslandScene.Build() : (MonoBehaviour)null;
             if (map == null)
             {
-                Console.Error.WriteLine("usage: example hexagons [field=value ...]");
+                Console.Error.WriteLine("usage: example hexagons|islands [field=value ...]");
                 return 1;
             }
 
@@ -33,17 +34,24 @@ namespace SelviNia.WFC.Example
                 }
             }
 
-            HexagonMap hexagonMap = (HexagonMap)map;
-            ManualResetEvent quit = new ManualResetEvent(false);
-            Console.CancelKeyPress += (sender, e) =>
+            if (map is HexagonMap hexagonMap)
             {
-                e.Cancel = true;
-                Inspector.Call(map, "OnApplicationQuit");
-                quit.Set();
-            };
-            HexagonScene.Run(hexagonMap, quit);
-            int dimensions = Inspector.Get<int>(map, "mapDimensions");
-            Print(HexagonScene.Show(hexagonMap), new Vector2Int(dimensions, dimensions));
+                ManualResetEvent quit = new ManualResetEvent(false);
+                Console.CancelKeyPress += (sender, e) =>
+                {
+                    e.Cancel = true;
+                    Inspector.Call(map, "OnApplicationQuit");
+                    quit.Set();
+                };
+                HexagonScene.Run(hexagonMap, quit);
+                int dimensions = Inspector.Get<int>(map, "mapDimensions");
+                Print(HexagonScene.Show(hexagonMap), new Vector2Int(dimensions, dimensions));
+            }
+            else
+            {
+                Inspector.Call(map, "Start");
+                Print(IslandScene.Show((IslandMap)map), Inspector.Get<Vector2Int>(map, "mapDimensions"));
+            }
             return 0;
         }
 
