@@ -115,14 +115,14 @@ namespace SelviNia.WFC.Example
             return shown;
         }
 
-        private static ModuleInfo Rules(Biome biome, params PossibleNeighborBiome[] neighbors)
+        public static ModuleInfo Rules(Biome biome, params PossibleNeighborBiome[] neighbors)
         {
             ModuleInfo moduleInfo = new ModuleInfo { biome = biome };
             moduleInfo.possibleNeighborBiomes.AddRange(neighbors);
             return moduleInfo;
         }
 
-        private static PossibleNeighborBiome Neighbor(Biome biome, int min = 0, int max = 6, int weight = 1)
+        public static PossibleNeighborBiome Neighbor(Biome biome, int min = 0, int max = 6, int weight = 1)
         {
             return new PossibleNeighborBiome { biome = biome, minNeighborCount = min, maxNeighborCount = max, possibilityWeight = weight };
         }

@@ -150,22 +150,15 @@ namespace SelviNia.WFC.Tests
             ModuleInfos moduleInfos = new ModuleInfos();
             moduleInfos.moduleInfos.AddRange(new[]
             {
-                Rules(Biome.Sea, new PossibleNeighborBiome { biome = Biome.Sea }, new PossibleNeighborBiome { biome = Biome.Coast }),
-                Rules(Biome.Coast, new PossibleNeighborBiome { biome = Biome.Sea, minNeighborCount = 2 }, new PossibleNeighborBiome { biome = Biome.Coast }, new PossibleNeighborBiome { biome = Biome.Grass }),
-                Rules(Biome.Grass, new PossibleNeighborBiome { biome = Biome.Coast }, new PossibleNeighborBiome { biome = Biome.Grass }, new PossibleNeighborBiome { biome = Biome.Forest, maxNeighborCount = 1 }),
-                Rules(Biome.Forest, new PossibleNeighborBiome { biome = Biome.Grass }, new PossibleNeighborBiome { biome = Biome.Forest }),
+                HexagonScene.Rules(Biome.Sea, HexagonScene.Neighbor(Biome.Sea), HexagonScene.Neighbor(Biome.Coast)),
+                HexagonScene.Rules(Biome.Coast, HexagonScene.Neighbor(Biome.Sea, min: 2), HexagonScene.Neighbor(Biome.Coast), HexagonScene.Neighbor(Biome.Grass)),
+                HexagonScene.Rules(Biome.Grass, HexagonScene.Neighbor(Biome.Coast), HexagonScene.Neighbor(Biome.Grass), HexagonScene.Neighbor(Biome.Forest, max: 1)),
+                HexagonScene.Rules(Biome.Forest, HexagonScene.Neighbor(Biome.Grass), HexagonScene.Neighbor(Biome.Forest)),
             });
             WFCHelper.InitializeHelper(3, false, null);
             WFCFunctions.Initialize(3, moduleInfos, null, style, false, 1, 0f, 0f, null, null, new CancellationTokenSource());
             WFCFunctions.InitializeDefaults(3);
             return WFCFunctions.slots;
-        }
-
-        private static ModuleInfo Rules(Biome biome, params PossibleNeighborBiome[] neighbors)
-        {
-            ModuleInfo moduleInfo = new ModuleInfo { biome = biome };
-            moduleInfo.possibleNeighborBiomes.AddRange(neighbors);
-            return moduleInfo;
         }
     }
 }
