@@ -66,6 +66,9 @@ namespace SelviNia.WFC.Tests
         [InlineData(Map.NeighborCountStyle.OnlyDetermined, "1,2=Sea", "Sea")]
         [InlineData(Map.NeighborCountStyle.DeterminedAndEmpty, "1,2=Sea 2,1=Coast/Grass 2,0=Coast/Grass 1,0=Coast/Grass 0,1=Coast/Grass 0,2=Coast/Grass", "Sea")]
         [InlineData(Map.NeighborCountStyle.OnlyDetermined, "1,2=Coast 2,2=Sea", "Sea")]
+        [InlineData(Map.NeighborCountStyle.OnlyDetermined, "1,2=Grass 2,2=Forest", "Grass")]
+        [InlineData(Map.NeighborCountStyle.OnlyDetermined, "1,1=Forest 1,2=Grass", "Forest")]
+        [InlineData(Map.NeighborCountStyle.DeterminedAndEmpty, "1,2=Grass 2,1=Forest/Sea", "Grass Forest")]
         public async Task FilterKeepsTheCandidatesThatPassEveryCheck(Map.NeighborCountStyle style, string settings, string expected)
         {
             Slot[] slots = SmallMap(style);
@@ -78,6 +81,19 @@ namespace SelviNia.WFC.Tests
 
             List<Module> passed = await WFCFunctions.FilterPossibleModules(slots[4], style, true);
             Assert.Equal(expected, string.Join(" ", passed.Select(module => module.biome)));
+        }
+
+        [Fact]
+        public async Task ChoosingASlotCollapsesItAndLeavesTheGivenListAlone()
+        {
+            Slot[] slots = SmallMap(Map.NeighborCountStyle.DeterminedAndEmpty);
+            List<Module> options = slots[4].GetPossibleModulesList();
+
+            CollapseResult result = await WFCFunctions.ChoseSlotAsync(slots[4], Map.NeighborCountStyle.DeterminedAndEmpty, options);
+
+            Assert.True(result.isValid);
+            Assert.True(slots[4].isCollapsed);
+            Assert.Equal(4, options.Count);
         }
 
         [Fact]

@@ -35,6 +35,14 @@ namespace SelviNia.WFC.Tests
             Assert.Equal(new[] { 0, 8, 1, 7, 2, 6, 3, 5 }, WFCHelper.GetOuterSlots(3));
         }
 
+        [Fact]
+        public void SpiralFromACornerListsEveryCellOnce()
+        {
+            List<int> order = WFCHelper.GetSnakeOrder(4, new Vector2Int(0, 0), false, WFCHelper.GetOuterSlots(4));
+
+            Assert.Equal(Enumerable.Range(0, 16), order.OrderBy(index => index));
+        }
+
         [Theory]
         [InlineData(false, 2, 1, "(2, 2) (3, 1) (3, 0) (2, 0) (1, 1) (1, 2)")]
         [InlineData(false, 0, 0, "(0, 1) (1, 0) - - - -")]

@@ -464,8 +464,7 @@ namespace SelviNia.WFC.Test.Hexagons
 
                 if (definedModule != null)
                 {
-                    possibleModules.Clear();
-                    possibleModules.Add(definedModule);
+                    possibleModules = new List<Module>() { definedModule };
                 }
 
                 if (!WFCHelper.IsEqualTo(possibleModules, possibleModulesBeforeStart))
@@ -560,7 +559,9 @@ namespace SelviNia.WFC.Test.Hexagons
                         bool fitsOwnMinRequirements = DoOwnMinRequirementsFit(slot, possibleModule, neighborCountStyle);
                         if (fitsOwnMinRequirements)
                         {
-                            bool fitsNeighborsMaxRequirements = DoNeighborMaxRequirementsFit(slot, possibleModule, false);
+                            // A collapsed slot is already in its neighbours' counts, so the
+                            // candidate is added only for a slot that is still open.
+                            bool fitsNeighborsMaxRequirements = DoNeighborMaxRequirementsFit(slot, possibleModule, before && !slot.isCollapsed);
                             if (fitsNeighborsMaxRequirements)
                             {
                                 bool fitsNeighborsMinRequirements = DoNeighborMinRequirementsFit(slot, possibleModule, neighborCountStyle, before);
@@ -619,15 +620,18 @@ namespace SelviNia.WFC.Test.Hexagons
                 {
                     foreach (Slot mutualNeighborSlot in mutualNeighborSlots)
                     {
+                        // Each mutual slot needs at least one module that can border both tiles.
+                        bool hasCommon = false;
                         foreach (Module mutualNeighborModule in mutualNeighborSlot.GetPossibleModulesList())
                         {
                             bool isCommon = moduleInfo.CanBePossibleNeighborBiome(mutualNeighborModule.biome)
                                 && otherInfo.CanBePossibleNeighborBiome(mutualNeighborModule.biome);
                             if (isCommon)
                             {
-                                mutualsPossible &= isCommon;
+                                hasCommon |= isCommon;
                             }
                         }
+                        mutualsPossible &= hasCommon;
                     }
                     return mutualsPossible;
                 }

@@ -175,9 +175,8 @@ namespace SelviNia.WFC.Test.Hexagons
             {
                 var oldPossibleModules = GetPossibleModules();
                 possibleModulesStack.RemoveAt(0);
-                // After a pop isCollapsed is false even if the restored set holds one option,
-                // until the next push sets it again.
-                isCollapsed = false;
+                // The restored set decides isCollapsed by the same rule as a push.
+                isCollapsed = GetPossibleModulesList().Count == 1;
                 return oldPossibleModules;
             }
 

@@ -175,9 +175,9 @@ namespace SelviNia.WFC.Test.Hexagons
 			if (!makeOuterSlotsWater || !outerSlots.Contains(centerIndex))
 				snakeOrder.Add(centerIndex);
 
-			// Spiral arm lengths stop at dimensions. Starting far from the centre can therefore
-			// leave some cells unvisited.
-			for (int i = 1; i < dimensions + 1; i++)
+			// Spiral arm lengths run up to 2 * dimensions - 1, so a spiral that starts in a corner
+			// still reaches every cell.
+			for (int i = 1; i < 2 * dimensions; i++)
 			{
 				for (int j = 0; j < 2; j++)
 				{
@@ -195,9 +195,9 @@ namespace SelviNia.WFC.Test.Hexagons
 
 						coords = new(coords.x + a, coords.y + b);
 						int index = CoordinatesToIndex(coords, dimensions);
-						// Only the flat index is range-checked. An x off one edge with a valid y
-						// wraps into the neighbouring row.
-						if (index >= 0 && index < dimensions * dimensions)
+						// Each axis is range-checked, so an x off one edge does not wrap into the
+						// neighbouring row.
+						if (coords.x >= 0 && coords.x < dimensions && coords.y >= 0 && coords.y < dimensions)
 						{
 							if (!makeOuterSlotsWater || !outerSlots.Contains(index))
 								snakeOrder.Add(index);
