@@ -9,12 +9,16 @@ namespace SelviNia.WFC.Tests
 {
     public class IslandMapTests
     {
-        [Fact]
-        public void MapPlacesAFittingTileOnEverySlot()
+        [Theory]
+        [InlineData("Land Sea Coast Cape Bay Strait")]
+        [InlineData("Land Sea")]
+        public void MapPlacesAFittingTileOnEverySlot(string tiles)
         {
             Map map = IslandScene.Build();
+            Inspector.Get<List<Module>>(map, "modules").RemoveAll(module => !tiles.Split(' ').Contains(module.id));
             Inspector.Call(map, "Start");
 
+            Assert.Equal(25, map.transform.Cast<Transform>().Count());
             Slots slots = Inspector.Get<Slots>(map, "slots");
             foreach (Slots.Slot slot in slots.GetSlots())
             {

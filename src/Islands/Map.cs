@@ -198,8 +198,6 @@ namespace SelviNia.WFC.Test.Islands
 
                 slot.SetPossibleModules(possibleModules);
 
-                CreateModule(slot);
-
                 // A change here may narrow the neighbours, so each neighbour is re-filtered in
                 // turn.
                 foreach (Slots.Slot neighborSlot in GetNeighborSlots(slot))

@@ -13,7 +13,7 @@ namespace SelviNia.WFC.Test.Islands
     {
         [SerializeField] private Slot[] slots;
 
-        private int width;
+        [SerializeField] private int width;
 
         public Slots(Vector2Int dimensions)
         {
