@@ -778,7 +778,7 @@ namespace SelviNia.WFC.Test.Hexagons
         /// </summary>
         public static Module GetRandomWeightedModuleFromList(Slot slot, List<Module> modules)
         {
-            List<Module> biotopedModules = new List<Module>();
+            List<Module> weightedModules = new List<Module>();
             Module module = null;
             string s = "from";
 
@@ -793,15 +793,15 @@ namespace SelviNia.WFC.Test.Hexagons
                         int weight = neigbBiome != null ? neigbBiome.possibilityWeight : 1;
                         for (int i = 0; i < weight; i++)
                         {
-                            biotopedModules.Add(m);
+                            weightedModules.Add(m);
                         }
                     }
                 }
             }
             // If the list is empty, which happens with no modules or no neighbours, the result is
             // null, and callers must handle that.
-            if (biotopedModules.Count > 0)
-                module = biotopedModules[GetRandomInt(biotopedModules.Count)];
+            if (weightedModules.Count > 0)
+                module = weightedModules[GetRandomInt(weightedModules.Count)];
             if(log)
                 Debug.LogFormat("## GET {0} RANDOM MODULE [{1}]: {2}", slot.GetCoordinates(), s, module != null ? module.biome.ToString() : "NULL");
             return module;
@@ -816,13 +816,13 @@ namespace SelviNia.WFC.Test.Hexagons
         {
             if (maxExclusive > 0)
             {
-                int onlyCurIndexIdx = maxExclusive - 1;
-                int prevRndIndex = semiRandomIndices[onlyCurIndexIdx];
-                int rnd = semiRandoms[onlyCurIndexIdx, prevRndIndex];
+                int rowIndex = maxExclusive - 1;
+                int prevRndIndex = semiRandomIndices[rowIndex];
+                int rnd = semiRandoms[rowIndex, prevRndIndex];
                 // Each row has its own cursor, which wraps around after randomCount calls. Calls
                 // with the same maxExclusive therefore repeat the same sequence with a period of
                 // randomCount.
-                semiRandomIndices[onlyCurIndexIdx] = (prevRndIndex + 1) % randomCount;
+                semiRandomIndices[rowIndex] = (prevRndIndex + 1) % randomCount;
                 return rnd;
             }
             else
