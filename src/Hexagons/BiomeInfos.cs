@@ -28,8 +28,7 @@ namespace SelviNia.WFC.Test.Hexagons
 
         public List<Biome> GetBiomes(BiomeType type)
         {
-            var list = biomeInfos.Where(x => x.type == type).Select(x => x.biome);
-            return list.ToList();
+            return biomeInfos.Where(x => x.type == type).Select(x => x.biome).ToList();
         }
 
         public bool HasType(Biome biome, BiomeType type)

@@ -453,8 +453,7 @@ namespace SelviNia.WFC.Test.Hexagons
                 }
             }
 
-            int possibleModulesCount = possibleModules.Count;
-            if (possibleModulesCount > 0)
+            if (possibleModules.Count > 0)
             {
                 // The slot is already fixed to this single module, so nothing propagates.
                 if (WFCHelper.IsEqualTo(possibleModules, possibleModulesBeforeStart) && possibleModules.Count == 1)

@@ -69,7 +69,6 @@ namespace SelviNia.WFC.Test.Hexagons
 							{
 								int value = currentSnakeOrder[0];
 								currentSnakeOrder.RemoveAt(0);
-								snakeOrder[j] = currentSnakeOrder;
 								// Spirals overlap, so an index reached by an earlier spiral is not
 								// added again.
 								if (!order.Contains(value))
@@ -234,9 +233,7 @@ namespace SelviNia.WFC.Test.Hexagons
 		{
 			List<Slot> slotNeighbors = slot.GetNeighborSlots(slots);
 			List<Slot> otherSlotNeighbors = other.GetNeighborSlots(slots);
-			List<Slot> mutualNeighbors = slotNeighbors.Intersect(otherSlotNeighbors).ToList();
-			
-			return mutualNeighbors;
+			return slotNeighbors.Intersect(otherSlotNeighbors).ToList();
 		}
 		
 		public static List<Slot> GetNeighborSlots(this Slot slot, Slot[] slots)
