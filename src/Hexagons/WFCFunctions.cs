@@ -71,7 +71,7 @@ namespace SelviNia.WFC.Test.Hexagons
             // The table size is the number of module infos squared, times 6 neighbours, times 10.
             // For example, 5 infos give 5 * 5 * 6 * 10 = 1500 rows. This size limits the longest
             // weighted list that GetRandomInt can serve.
-            modulesMaxCount = moduleInfos.moduleInfos.Count* moduleInfos.moduleInfos.Count * 6 * 10;
+            modulesMaxCount = moduleInfos.moduleInfos.Count* moduleInfos.moduleInfos.Count * maxNeighborsCount * 10;
             semiRandoms = new int[modulesMaxCount, randomCount];
             semiRandomIndices = new int[modulesMaxCount];
             for (int i = 0; i < modulesMaxCount; i++)

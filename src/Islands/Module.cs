@@ -65,7 +65,7 @@ namespace SelviNia.WFC.Test.Islands
             // Maps a world side back to the unrotated side. For Deg90 (1) asked for East (1):
             // (4+1-1)%4 = 0, North. Adding 4 keeps the result non-negative for direction and
             // rotation values below 4.
-            Direction transformedDirection = (Direction)((4 + (int)direction - (int)rotation) % 4);
+            Direction transformedDirection = (Direction)(((int)Direction.COUNT + (int)direction - (int)rotation) % (int)Direction.COUNT);
 
             foreach (Transition transition in transitions)
             {
@@ -116,13 +116,13 @@ namespace SelviNia.WFC.Test.Islands
         public static Direction GetOppositeDirection(Direction direction)
         {
             // Adding 2 modulo 4 swaps North with South and East with West, e.g. (0+2)%4 = 2.
-            return (Direction)(((int)direction + 2) % 4);
+            return (Direction)(((int)direction + 2) % (int)Direction.COUNT);
         }
 
         public static float GetDegreeFromRotation(Rotation rotation)
         {
             // COUNT and INVALID give 0 degrees.
-            if ((int)rotation < 4)
+            if ((int)rotation < (int)Rotation.COUNT)
             {
                 return (int)rotation * 90;
             }
